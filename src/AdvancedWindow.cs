@@ -246,6 +246,7 @@ public sealed class AdvancedWindow : Form
             Margin = Padding.Empty,
             Padding = Padding.Empty,
         };
+        body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
         body.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         body.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
         body.RowStyles.Add(new RowStyle(SizeType.AutoSize));

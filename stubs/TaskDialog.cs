@@ -134,7 +134,11 @@ public sealed class TaskDialog : IWin32Window
 
     private TaskDialog()
     {
-        _form.Shown += (_, _) => _page?.OnCreated();
+        _form.Shown += (_, _) =>
+        {
+            (_form.AcceptButton as Control)?.Focus();
+            _page?.OnCreated();
+        };
         _form.KeyDown += (_, e) =>
         {
             if (e.KeyCode == Keys.Escape && _page is { AllowCancel: true }) Close();
@@ -210,7 +214,9 @@ public sealed class TaskDialog : IWin32Window
         _form.BeginInvoke(new Action(() =>
         {
             foreach (var control in previous) control.Dispose();
-            if (_page == page) page.OnCreated();
+            if (_page != page) return;
+            (_form.AcceptButton as Control)?.Focus();
+            page.OnCreated();
         }));
     }
 
@@ -294,9 +300,8 @@ public sealed class TaskDialog : IWin32Window
             layout.Controls.Add(note);
         }
 
-        var chosen = page.DefaultButton ?? page.Buttons.FirstOrDefault();
-        _form.AcceptButton = chosen?.Control;
-        _form.ActiveControl = chosen?.Control;
+        // Enter answers the default button, which also has the focus once shown.
+        _form.AcceptButton = (page.DefaultButton ?? page.Buttons.FirstOrDefault())?.Control;
         return layout;
     }
 
