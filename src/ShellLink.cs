@@ -17,6 +17,7 @@ public static class ShellLink
     /// </summary>
     public static void Create(string link, string target, string workingDir, string description, string appUserModelId)
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(link)!);
         using var file = new BinaryWriter(File.Create(link));
         // ShellLinkHeader: no ID list, the target as LinkInfo's local base path, strings in UTF-16.
         file.Write(0x4C);
