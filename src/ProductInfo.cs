@@ -8,7 +8,7 @@ namespace Valnovik.Common;
 /// </summary>
 public sealed class ProductInfo
 {
-    private ProductInfo(Assembly program)
+    internal ProductInfo(Assembly program)
     {
         string Metadata(string key) =>
             program.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == key)?.Value ?? "";
