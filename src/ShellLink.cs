@@ -126,11 +126,12 @@ public static class ShellLink
         file.BaseStream.Position = offset;
         var width = encoding == Encoding.Unicode ? 2 : 1;
         var bytes = new List<byte>();
-        for (var unit = file.ReadBytes(width); unit.Any(b => b != 0); unit = file.ReadBytes(width))
+        while (true)
         {
+            var unit = file.ReadBytes(width);
             if (unit.Length < width) throw new EndOfStreamException();
+            if (unit.All(b => b == 0)) return encoding.GetString(bytes.ToArray());
             bytes.AddRange(unit);
         }
-        return encoding.GetString(bytes.ToArray());
     }
 }
