@@ -18,13 +18,14 @@ public sealed class AppPaths
         SettingsDir = Path.Combine(roaming, Vendor, product.DisplayName);
         LocalDataDir = Path.Combine(local, Vendor, product.DisplayName);
         // Where Windows keeps the user's Start menu programs; taken from ApplicationData, so it is a real folder everywhere.
-        StartMenuDir = Path.Combine(roaming, "Microsoft", "Windows", "Start Menu", "Programs", "VALNOVIK");
+        var programs = Path.Combine(roaming, "Microsoft", "Windows", "Start Menu", "Programs");
+        StartMenuDir = Path.Combine(programs, product.DisplayName);
         StartMenuShortcut = Path.Combine(StartMenuDir, product.DisplayName + ".lnk");
         DesktopShortcut = desktop.Length == 0 ? null : Path.Combine(desktop, product.DisplayName + ".lnk");
         UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + product.AppUserModelId;
 
         FormerExes = product.FormerNames.Select(name => Path.Combine(InstallDir, name + ".exe")).ToArray();
-        FormerStartMenuShortcuts = product.FormerNames.Select(name => Path.Combine(StartMenuDir, name + ".lnk")).ToArray();
+        FormerStartMenuShortcuts = product.FormerNames.Select(name => Path.Combine(programs, name, name + ".lnk")).ToArray();
         FormerDesktopShortcuts = desktop.Length == 0
             ? []
             : product.FormerNames.Select(name => Path.Combine(desktop, name + ".lnk")).ToArray();

@@ -43,7 +43,7 @@ public class InstallTests : WindowTest
             Xdotool("search --sync --name \"^Example Notes$\"");
 
             Assert.True(File.Exists(installed));
-            Assert.Equal(installed, ShellLink.TargetOf(Path.Combine(home, ".config/Microsoft/Windows/Start Menu/Programs/VALNOVIK/Example Notes.lnk")));
+            Assert.Equal(installed, ShellLink.TargetOf(Path.Combine(home, ".config/Microsoft/Windows/Start Menu/Programs/Example Notes/Example Notes.lnk")));
             Assert.Equal(installed, ShellLink.TargetOf(Path.Combine(home, "Desktop/Example Notes.lnk")));
             using var entry = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Valnovik.ExampleNotes");
             Assert.Equal("1.2.0", entry?.GetValue("DisplayVersion"));
@@ -85,7 +85,7 @@ public class InstallTests : WindowTest
 
         foreach (var file in new[] { _paths.StartMenuShortcut, _paths.DesktopShortcut!, _paths.FormerStartMenuShortcuts[0], _paths.InstalledExe })
             Assert.False(File.Exists(file), file);
-        foreach (var folder in new[] { _paths.InstallDir, _paths.SettingsDir, _paths.LocalDataDir, Path.GetDirectoryName(_paths.SettingsDir)! })
+        foreach (var folder in new[] { _paths.InstallDir, _paths.StartMenuDir, _paths.SettingsDir, _paths.LocalDataDir, Path.GetDirectoryName(_paths.SettingsDir)! })
             Assert.False(Directory.Exists(folder), folder);
         Assert.Null(Registry.CurrentUser.OpenSubKey(_paths.UninstallKey));
     }
