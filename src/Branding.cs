@@ -135,7 +135,7 @@ public static class VersionText
     private static Version Parse(string? text)
     {
         var trimmed = (text ?? "").Trim();
-        return Version.TryParse(trimmed, out var version)
+        return Version.TryParse(trimmed.Contains(".") ? trimmed : trimmed + ".0", out var version)
             ? new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0))
             : new Version(0, 0, 0, 0);
     }

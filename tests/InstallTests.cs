@@ -128,6 +128,7 @@ public class InstallTests : WindowTest
         Assert.Contains("Installing updates it to 2.0.0", Wording.InstallStatus(_product, "1.10"));
         Assert.StartsWith("This version is already installed", Wording.InstallStatus(_product, "2.0.0.0"));
         Assert.Contains("A newer version (10.0) is installed now", Wording.InstallStatus(_product, "10.0"));
+        Assert.Contains("A newer version (3) is installed now", Wording.InstallStatus(_product, "3"));
     }
 
     [Fact]
