@@ -19,7 +19,7 @@ public static class LockedUi
         // A null label falls back to the feature title.
         var item = new ToolStripMenuItem(label ?? feature.Title)
         {
-            ShortcutKeyDisplayString = "ADVANCED",
+            ShortcutKeyDisplayString = Wording.AdvancedTag,
             ToolTipText = Wording.LockedTooltip(catalog.Product, feature),
             Image = LockImage(ValnovikTheme.SubtleText),
             AccessibleDescription = Wording.LockedTooltip(catalog.Product, feature),
@@ -54,7 +54,7 @@ public static class LockedUi
     {
         var tag = new Label
         {
-            Text = "ADVANCED",
+            Text = Wording.AdvancedTag,
             AutoSize = true,
             Padding = new Padding(6, 1, 6, 1),
             Margin = new Padding(6, 3, 0, 0),
@@ -80,7 +80,7 @@ public static class LockedUi
     {
         var button = new Button
         {
-            Text = "Buy ADVANCED ★",
+            Text = Wording.BuyAdvancedButton,
             AutoSize = true,
             MinimumSize = new Size(0, 30),
             Padding = new Padding(8, 0, 8, 0),
@@ -103,7 +103,7 @@ public static class LockedUi
     {
         var button = new Button
         {
-            Text = "Support VALNOVIK ♥",
+            Text = Wording.SupportButton,
             AutoSize = true,
             MinimumSize = new Size(0, 30),
             Padding = new Padding(8, 0, 8, 0),
@@ -116,7 +116,7 @@ public static class LockedUi
     /// <summary>The quiet "Support VALNOVIK ♥" menu item: opens the support page.</summary>
     public static ToolStripMenuItem SupportMenuItem()
     {
-        var item = new ToolStripMenuItem("Support VALNOVIK ♥");
+        var item = new ToolStripMenuItem(Wording.SupportButton);
         item.Click += (_, _) => Browser.OpenSupport(OwnerOf(item));
         return item;
     }

@@ -80,9 +80,9 @@ public static class SelfInstall
 		// AllowCloseDialog is false so that clicking Install runs the Click handler without
 		// closing the dialog, which then navigates to the progress page or stays put if closing
 		// the running copy is declined.
-		var install = new TaskDialogButton("Install", true, true) { AllowCloseDialog = false };
-		var openIt = new TaskDialogButton("Just open it", true, true);
-		var cancel = new TaskDialogButton("Cancel", true, true);
+		var install = new TaskDialogButton(Wording.InstallButton, true, true) { AllowCloseDialog = false };
+		var openIt = new TaskDialogButton(Wording.JustOpenButton, true, true);
+		var cancel = new TaskDialogButton(Wording.Cancel, true, true);
 
 		var page = new TaskDialogPage
 		{
@@ -90,7 +90,7 @@ public static class SelfInstall
 			Heading = Wording.InstallHeading(product),
 			Text = status == null ? Wording.InstallText(product) : Wording.InstallText(product) + "\n\n" + status,
 			Icon = mark,
-			Verification = new TaskDialogVerificationCheckBox("Add a desktop shortcut", false),
+			Verification = new TaskDialogVerificationCheckBox(Wording.DesktopShortcutBox, false),
 			Buttons = { install, openIt, cancel },
 			DefaultButton = install,
 			AllowCancel = true,
@@ -99,10 +99,10 @@ public static class SelfInstall
 		{
 			Caption = page.Caption,
 			Heading = Wording.Installing(product),
-			Text = "This takes a few seconds.",
+			Text = Wording.InstallingText,
 			Icon = mark,
 			ProgressBar = new TaskDialogProgressBar(TaskDialogProgressBarState.Marquee),
-			Buttons = { new TaskDialogButton("Cancel", true, true) { Enabled = false } },
+			Buttons = { new TaskDialogButton(Wording.Cancel, true, true) { Enabled = false } },
 			AllowCancel = false,   // cancelling mid-copy would leave the install folder half-written
 		};
 
@@ -254,14 +254,14 @@ public static class SelfInstall
 
 	private static bool OfferAfterFailure(ProductInfo product, Exception failure)
 	{
-		var openIt = new TaskDialogButton("Just open it", true, true);
+		var openIt = new TaskDialogButton(Wording.JustOpenButton, true, true);
 		var page = new TaskDialogPage
 		{
 			Caption = Wording.InstallCaption(product),
 			Heading = Wording.InstallFailedHeading(product),
 			Text = Wording.InstallFailedText(Reason(product, failure)),
 			Icon = TaskDialogIcon.Warning,
-			Buttons = { openIt, new TaskDialogButton("Cancel", true, true) },
+			Buttons = { openIt, new TaskDialogButton(Wording.Cancel, true, true) },
 			DefaultButton = openIt,
 			AllowCancel = true,
 		};
@@ -274,20 +274,20 @@ public static class SelfInstall
 	{
 		InstallProblem p => p.Message,
 		IOException when (failure.HResult & 0xFFFF) is 32 or 33 => Wording.FilesInUse(product),
-		IOException when (failure.HResult & 0xFFFF) is 39 or 112 => "There isn't enough free space on this PC's drive.",
+		IOException when (failure.HResult & 0xFFFF) is 39 or 112 => Wording.DiskFull,
 		_ => failure.Message,
 	};
 
 	private static bool ConfirmClose(TaskDialog over, ProductInfo product)
 	{
-		var close = new TaskDialogButton("Close it and continue", true, true);
+		var close = new TaskDialogButton(Wording.CloseAndContinue, true, true);
 		var page = new TaskDialogPage
 		{
 			Caption = product.DisplayName,
 			Heading = Wording.AppIsOpenHeading(product),
 			Text = Wording.AppIsOpenText(product),
 			Icon = TaskDialogIcon.Warning,
-			Buttons = { close, new TaskDialogButton("Cancel", true, true) },
+			Buttons = { close, new TaskDialogButton(Wording.Cancel, true, true) },
 			DefaultButton = close,
 			AllowCancel = true,
 		};
@@ -297,15 +297,15 @@ public static class SelfInstall
 
 	private static void Uninstall(ProductInfo product, AppPaths paths)
 	{
-		var remove = new TaskDialogButton("Uninstall", true, true);
+		var remove = new TaskDialogButton(Wording.UninstallButton, true, true);
 		var page = new TaskDialogPage
 		{
 			Caption = Wording.UninstallCaption(product),
 			Heading = Wording.UninstallHeading(product),
 			Text = Wording.UninstallText(product),
 			Icon = ValnovikDialogs.AppTaskIcon(),
-			Verification = new TaskDialogVerificationCheckBox("Also remove my settings", false),
-			Buttons = { remove, new TaskDialogButton("Cancel", true, true) },
+			Verification = new TaskDialogVerificationCheckBox(Wording.RemoveSettingsBox, false),
+			Buttons = { remove, new TaskDialogButton(Wording.Cancel, true, true) },
 			DefaultButton = remove,
 			AllowCancel = true,
 		};

@@ -26,8 +26,8 @@ public static class ValnovikDialogs
         {
             var product = catalog.Product;
             var buy = new TaskDialogButton(Wording.BuyProductAdvanced(product), enabled: true, allowCloseDialog: true);
-            var all = new TaskDialogButton("See everything in ADVANCED", allowCloseDialog: true);
-            var later = new TaskDialogButton("Not now", allowCloseDialog: true);
+            var all = new TaskDialogButton(Wording.SeeEverything, allowCloseDialog: true);
+            var later = new TaskDialogButton(Wording.NotNow, allowCloseDialog: true);
             var page = new TaskDialogPage
             {
                 Caption = product.DisplayName,
@@ -60,11 +60,11 @@ public static class ValnovikDialogs
     /// <summary>The voluntary support dialog — "support VALNOVIK", never the product name.</summary>
     public static void ShowSupport(IWin32Window owner, ProductInfo product)
     {
-        var support = new TaskDialogButton("Support VALNOVIK ♥", enabled: true, allowCloseDialog: true);
-        var later = new TaskDialogButton("Not now", allowCloseDialog: true);
+        var support = new TaskDialogButton(Wording.SupportButton, enabled: true, allowCloseDialog: true);
+        var later = new TaskDialogButton(Wording.NotNow, allowCloseDialog: true);
         var page = new TaskDialogPage
         {
-            Caption = "Support VALNOVIK",
+            Caption = Wording.SupportCaption,
             Heading = Wording.SupportHeading(product),
             Text = Wording.SupportText(product),
             Icon = AppTaskIcon(),
@@ -82,9 +82,9 @@ public static class ValnovikDialogs
     public static void ShowAbout(IWin32Window owner, AdvancedCatalog catalog, string description)
     {
         var product = catalog.Product;
-        var support = new TaskDialogButton("Support VALNOVIK ♥", allowCloseDialog: true);
-        var all = new TaskDialogButton("See everything in ADVANCED", allowCloseDialog: true);
-        var close = new TaskDialogButton("Close", enabled: true, allowCloseDialog: true);
+        var support = new TaskDialogButton(Wording.SupportButton, allowCloseDialog: true);
+        var all = new TaskDialogButton(Wording.SeeEverything, allowCloseDialog: true);
+        var close = new TaskDialogButton(Wording.Close, enabled: true, allowCloseDialog: true);
         var page = new TaskDialogPage
         {
             Caption = Wording.AboutCaption(product),
@@ -123,7 +123,7 @@ public static class ValnovikDialogs
     {
         // A null icon means the information icon.
         var page = new TaskDialogPage { Caption = caption, Heading = heading, Text = text, Icon = icon ?? TaskDialogIcon.Information };
-        page.Buttons.Add(new TaskDialogButton("OK", enabled: true, allowCloseDialog: true));
+        page.Buttons.Add(new TaskDialogButton(Wording.Ok, enabled: true, allowCloseDialog: true));
         page.AllowCancel = true;
         // The result is ignored: OK and cancel both just close.
         Show(owner, page);
